@@ -59,7 +59,7 @@ namespace ObleRia
             // accepted.
             byte latches = (byte)outputIDs.Length;
             
-            switch (latches)
+            switch (outputIDs.Length)
             {
                 case 0:
                     throw new ArgumentOutOfRangeException(nameof(outputIDs), "At least one output ID must be defined in order to generate a current output frame");

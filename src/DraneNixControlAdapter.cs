@@ -9,7 +9,6 @@ using GSF.Collections;
 using GSF.Communication;
 using GSF.Configuration;
 using GSF.Diagnostics;
-using GSF.Reflection;
 using GSF.Threading;
 using GSF.TimeSeries;
 using GSF.TimeSeries.Adapters;
