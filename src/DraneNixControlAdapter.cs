@@ -720,7 +720,7 @@ namespace ObleRia
             // Values are sent in arrival order. An out-of-range value throws, which skips the rest
             // of this batch; the exception reaches OnProcessException as a warning.
             foreach (CommandFrame measurement in measurements)
-                SendCurrentOutputFrame(measurement.Value);
+                SendCurrentOutputFrame(measurement);
         }
 
         private void SendCurrentOutputFrame(CommandFrame command)

@@ -265,7 +265,14 @@ namespace GSF.Communication
         protected override void Send(byte[] data, int offset, int length) => m_socket.Send(data, offset, length, SocketFlags.None);
 
         /// <inheritdoc/>
-        protected override void Close() => m_socket?.Dispose();
+        protected override void Close()
+        {
+            // A graceful shutdown first, so the peer reads the end of the stream rather than a reset.
+            if (m_socket?.Connected == true)
+                m_socket.Shutdown(SocketShutdown.Both);
+
+            m_socket?.Dispose();
+        }
     }
 
     /// <summary>
