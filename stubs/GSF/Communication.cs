@@ -143,7 +143,8 @@ namespace GSF.Communication
         /// <inheritdoc/>
         public void ConnectAsync()
         {
-            m_connecting = Task.Run(() =>
+            // A thread of its own, so that a send waiting for the attempt never waits for a free pool thread.
+            m_connecting = Task.Factory.StartNew(() =>
             {
                 for (int attempt = 0; attempt < MaxConnectionAttempts && m_connected == 0; attempt++)
                 {
@@ -160,7 +161,7 @@ namespace GSF.Communication
                         OnEvent(ConnectionException, new EventArgs<Exception>(ex));
                     }
                 }
-            });
+            }, TaskCreationOptions.LongRunning);
         }
 
         /// <inheritdoc/>
@@ -178,10 +179,11 @@ namespace GSF.Communication
         }
 
         /// <summary>
-        /// Raises <see cref="ConnectionTerminated"/> and closes the connection.
+        /// Waits for a pending connection attempt, raises <see cref="ConnectionTerminated"/> and closes the connection.
         /// </summary>
         public void Dispose()
         {
+            m_connecting.Wait();
             OnConnectionTerminated();
             Close();
         }
@@ -242,13 +244,13 @@ namespace GSF.Communication
 
             Socket socket = m_socket;
 
-            Task.Run(() =>
+            Task.Run(async () =>
             {
                 byte[] buffer = new byte[1024];
 
                 try
                 {
-                    while (socket.Receive(buffer) > 0)
+                    while (await socket.ReceiveAsync(buffer, SocketFlags.None) > 0)
                     {
                     }
                 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -37,6 +38,9 @@ namespace ObleRia.Tests
         }
 
         private int HeartbeatPort => ((IPEndPoint)m_heartbeatPeer.LocalEndpoint).Port;
+
+        private string PeersConnectionString => $"inputMeasurementKeys=PPA:1; heartbeatConnectionString={{type=TCP; server=127.0.0.1:{HeartbeatPort}; idCode=7}}; " +
+            $"settingsConnectionString={{type=UDP; server=127.0.0.1:{((IPEndPoint)m_settingsPeer.Client.LocalEndPoint).Port}; idCode=9}}; ";
 
         public void Dispose()
         {
@@ -186,20 +190,38 @@ namespace ObleRia.Tests
             Assert.Contains(m_messages, message => message.Contains("Closing settings socket"));
         }
 
+        [Fact]
+        public void ExampleHostRunsTheAdapterOfItsDatabaseRowOnTheLinesRead()
+        {
+            File.Delete("ObleRia.db");
+            CreateDatabase("HOST", PeersConnectionString, "ObleRia.db");
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+
+            using AnonymousPipeServerStream input = new AnonymousPipeServerStream(PipeDirection.Out);
+            Console.SetIn(new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, input.ClientSafePipeHandle)));
+            Thread host = new Thread(() => Example.Program.Main(new[] { "HOST" }));
+            host.Start();
+
+            using (StreamWriter lines = new StreamWriter(input) { AutoFlush = true })
+            {
+                lines.WriteLine("12.5");
+                Assert.Equal("00-01-02-00-00-00-30-D4-00-00-00-00-01-00-00-30-D4-00-00-00-00", ReadSettings());
+                lines.Write("SetPSSEnabledState true false\nGetPSSEnabledState\nstatus\n");
+            }
+
+            Assert.True(host.Join(10000));
+            Assert.Contains("True", output.ToString().Split('\n'));
+            Assert.Contains("Settings Last Value: 12,500", output.ToString());
+        }
+
         /// <summary>
         /// Creates and initializes the adapter as the host does, its connection string pointing at the peers;
         /// <paramref name="settings"/> come last and so override.
         /// </summary>
         private DraneNixControlAdapter Initialize(string settings)
         {
-            int settingsPort = ((IPEndPoint)m_settingsPeer.Client.LocalEndPoint).Port;
-
-            m_adapter = new DraneNixControlAdapter
-            {
-                Name = "DRANENIX!CONTROL",
-                ConnectionString = $"inputMeasurementKeys=PPA:1; heartbeatConnectionString={{type=TCP; server=127.0.0.1:{HeartbeatPort}; idCode=7}}; " +
-                    $"settingsConnectionString={{type=UDP; server=127.0.0.1:{settingsPort}; idCode=9}}; {settings}"
-            };
+            m_adapter = new DraneNixControlAdapter { Name = "DRANENIX!CONTROL", ConnectionString = PeersConnectionString + settings };
 
             m_adapter.StatusMessage += (_, e) => m_messages.Enqueue(e.Argument);
             m_adapter.ProcessException += (_, e) => m_exceptions.Enqueue(e.Argument);
@@ -208,9 +230,9 @@ namespace ObleRia.Tests
             return m_adapter;
         }
 
-        private static void CreateDatabase(string adapterName, string connectionString)
+        private static void CreateDatabase(string adapterName, string connectionString, string database = null)
         {
-            Environment.SetEnvironmentVariable("systemSettings", $"Data Source={Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db")}");
+            Environment.SetEnvironmentVariable("systemSettings", $"Data Source={database ?? Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db")}");
 
             using AdoDataConnection connection = new AdoDataConnection("systemSettings");
             connection.ExecuteNonQuery(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Model", "CustomActionAdapter.sql")));
