@@ -594,6 +594,10 @@ namespace ObleRia
         )]
         public void SendHeartbeatMessage()
         {
+            // A heartbeat interval of zero opens no heartbeat socket, so there is nothing to send on.
+            if (m_heartbeatSocket is null)
+                throw new InvalidOperationException($"No heartbeat socket is open: heartbeats are disabled when {nameof(HeartbeatInterval)} is zero.");
+
             ControlFrame frame = new ControlFrame(m_heartbeatIDCode);
             byte[] buffer = frame.GenerateHeartbeatMessage(HeartbeatEnablePSS, HeartbeatEnableWADC);
 

@@ -93,6 +93,7 @@ namespace ObleRia.Tests
             Initialize("heartbeatInterval=0").Start();
             m_adapter.SendCurrentOutputFrame(12000);
             ReadSettings();
+            Assert.Throws<InvalidOperationException>(() => m_adapter.SendHeartbeatMessage());
             Thread.Sleep(300);
 
             Assert.False(m_heartbeatPeer.Pending());
@@ -212,7 +213,7 @@ namespace ObleRia.Tests
 
             Assert.True(host.Join(10000));
             Assert.Contains("True", output.ToString().Split('\n'));
-            Assert.Contains("Settings Last Value: 12,500", output.ToString());
+            Assert.Contains("Heartbeat Enable PSS: True", output.ToString());
         }
 
         /// <summary>
