@@ -18,7 +18,7 @@ namespace ObleRia
         {
             // Stamps the frame at construction, so a frame should be built immediately before it
             // is sent.
-            Timestamp = (Ticks)DateTime.UtcNow.Ticks;
+            Timestamp = DateTime.UtcNow.Ticks;
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace ObleRia
 
             for (int i = 0; i < latches; i++)
             {
-                DACDataSet currentOutputFrame = new DACDataSet
+                DACDataSet dacDataSet = new DACDataSet
                 {
                     OutputID = outputIDs[i],
                     Value = value,
@@ -87,7 +87,7 @@ namespace ObleRia
 
                 // Block i starts at 3 + 9*i, so blocks follow the order of outputIDs, ascending as
                 // the adapter supplies them.
-                Buffer.BlockCopy(currentOutputFrame.BinaryImage, 0, buffer, 3 + i * DACDataSet.BinaryLength, DACDataSet.BinaryLength);
+                Buffer.BlockCopy(dacDataSet.BinaryImage, 0, buffer, 3 + i * DACDataSet.BinaryLength, DACDataSet.BinaryLength);
             }
             
             ExtendedData = buffer;

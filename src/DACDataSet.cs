@@ -1,4 +1,4 @@
-using GSF.PhasorProtocols;
+using GSF;
 
 namespace ObleRia
 {
@@ -39,8 +39,8 @@ namespace ObleRia
                 // Layout is 9 bytes: output ID at byte 0, value big-endian at bytes 1 to 4, delay
                 // big-endian at bytes 5 to 8. For example, value 12000 is written as 00 00 2E E0.
                 buffer[0] = OutputID;
-                GSF.BigEndian.CopyBytes(Value, buffer, 1);
-                GSF.BigEndian.CopyBytes(Delay, buffer, 5);
+                BigEndian.CopyBytes(Value, buffer, 1);
+                BigEndian.CopyBytes(Delay, buffer, 5);
 
                 return buffer;
             }
