@@ -96,7 +96,7 @@ namespace ObleRia
         private long m_lastHeartbeatSendTime;
         private long m_totalHeartbeatsSent;
 
-        private readonly DoubleBufferedQueue<CommandFrame> m_settingsValues;
+        private readonly DoubleBufferedQueue<CommandValue> m_settingsValues;
         private readonly MixedSynchronizedOperation m_processMeasurementsOperation;
         private ushort m_settingsIDCode;
         private IClient m_settingsSocket;
@@ -121,7 +121,7 @@ namespace ObleRia
 
             m_continuousHeartbeat.Elapsed += ContinuousHeartbeat_Elapsed;
 
-            m_settingsValues = new DoubleBufferedQueue<CommandFrame>();
+            m_settingsValues = new DoubleBufferedQueue<CommandValue>();
 
             m_processMeasurementsOperation = new MixedSynchronizedOperation(ProcessMeasurements, ex =>
                 OnProcessException(MessageLevel.Warning, ex));
@@ -546,16 +546,16 @@ namespace ObleRia
         /// <summary>
         /// Queues a collection of measurements for processing.
         /// </summary>
-        /// <param name="measurement">Measurements to queue for processing.</param>
-        public override void QueueMeasurementsForProcessing(IEnumerable<IMeasurement> measurement)
+        /// <param name="measurements">Measurements to queue for processing.</param>
+        public override void QueueMeasurementsForProcessing(IEnumerable<IMeasurement> measurements)
         {
             // Only the single configured input key is used; other measurements routed here are
             // dropped. The query is lazy and is evaluated when the queue enumerates it.
-            IEnumerable<CommandFrame> measurements = measurement
+            IEnumerable<CommandValue> commandValues = measurements
                 .Where(m => m.Key == InputMeasurementKeys[0])
-                .Select(m => new CommandFrame((int)(m.AdjustedValue * SettingsValueMultiplier + SettingsValueAdder), m.Timestamp));
+                .Select(m => new CommandValue((int)(m.AdjustedValue * SettingsValueMultiplier + SettingsValueAdder), m.Timestamp));
 
-            m_settingsValues.Enqueue(measurements);
+            m_settingsValues.Enqueue(commandValues);
             // Runs the send loop on its own thread so queuing never blocks on socket sends.
             // Repeated calls while a run is active collapse into one pending run.
             m_processMeasurementsOperation.RunOnceAsync();
@@ -706,7 +706,7 @@ namespace ObleRia
         {
             // If the queue reports more items after this dequeue, another run is scheduled so
             // later values are drained in turn.
-            if(m_settingsValues.TryDequeue(out IList<CommandFrame> measurements) > 0)
+            if(m_settingsValues.TryDequeue(out IList<CommandValue> measurements) > 0)
                 m_processMeasurementsOperation.RunOnceAsync();
 
             // An empty batch, or no pending run, sets the operation back to idle execution mode.
@@ -719,15 +719,15 @@ namespace ObleRia
                 m_processMeasurementsOperation.AsynchronousExecutionMode = AsynchronousExecutionMode.Idle;
         }
 
-        private void ProcessMeasurements(IList<CommandFrame> measurements)
+        private void ProcessMeasurements(IList<CommandValue> measurements)
         {
             // Values are sent in arrival order. An out-of-range value throws, which skips the rest
             // of this batch; the exception reaches OnProcessException as a warning.
-            foreach (CommandFrame measurement in measurements)
+            foreach (CommandValue measurement in measurements)
                 SendCurrentOutputFrame(measurement);
         }
 
-        private void SendCurrentOutputFrame(CommandFrame command)
+        private void SendCurrentOutputFrame(CommandValue command)
         {
             int value = command.Value;
 
@@ -806,14 +806,14 @@ namespace ObleRia
         /// Holds a command value that has already been scaled and offset, plus its source
         /// timestamp. Only Value is used when sending.
         /// </summary>
-        public class CommandFrame
+        public class CommandValue
         {
             /// <summary>
-            /// Initializes a new instance of the <see cref="CommandFrame"/> class.
+            /// Initializes a new instance of the <see cref="CommandValue"/> class.
             /// </summary>
             /// <param name="value">The value of the command.</param>
             /// <param name="timestamp">The timestamp of the command.</param>
-            public CommandFrame(int value, Ticks timestamp)
+            public CommandValue(int value, Ticks timestamp)
             {
                 Value = value;
                 TimeStamp = timestamp;
