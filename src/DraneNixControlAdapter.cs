@@ -428,7 +428,7 @@ namespace ObleRia
             // The timer interval is in milliseconds: 1000 divided by beats per second, so 1 gives
             // 1000 ms and 4 gives 250 ms. Integer rates that don't divide 1000 give fractional
             // intervals, e.g. 3 gives about 333.3 ms.
-            m_continuousHeartbeat.Interval = DefaultSettingsValueMultiplier / HeartbeatInterval;
+            m_continuousHeartbeat.Interval = 1000.0D / HeartbeatInterval;
             m_continuousHeartbeat.Start();
         }
 
