@@ -4,7 +4,7 @@ using Xunit;
 namespace ObleRia.Tests
 {
     /// <summary>
-    /// Job 11: the heartbeat and current output frames byte for byte; the CRCs were computed apart
+    /// The heartbeat and current output frames byte for byte; the CRCs were computed apart
     /// from this code (CRC-CCITT, polynomial 0x1021, start 0xFFFF).
     /// </summary>
     public class ControlFrameTests

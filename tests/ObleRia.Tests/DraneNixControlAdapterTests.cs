@@ -19,7 +19,7 @@ using Xunit;
 namespace ObleRia.Tests
 {
     /// <summary>
-    /// Jobs 2 to 10: the adapter as the host runs it, against a TCP heartbeat peer, a UDP settings peer
+    /// The adapter as the host runs it, against a TCP heartbeat peer, a UDP settings peer
     /// and a SQLite configuration database made from the shipped schema.
     /// </summary>
     public sealed class DraneNixControlAdapterTests : IDisposable
